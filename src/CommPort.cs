@@ -108,6 +108,7 @@ namespace dvi전송
 
                 _serialPort.Open();
                 StartReading();
+                StatusChanged?.Invoke(string.Format("{0} opened", _serialPort.PortName));
 
             }
             catch (System.IO.IOException)
@@ -127,8 +128,13 @@ namespace dvi전송
 
         public void Close()
         {
+            bool wasOpen = IsOpen;
             StopReading();
             _serialPort.Close();
+            if (wasOpen)
+            {
+                StatusChanged?.Invoke(string.Format("{0} closed", _serialPort.PortName));
+            }
         }
 
         public bool IsOpen
