@@ -199,6 +199,7 @@ namespace dvi전송.Tests
             Assert.Equal(String.Format("{0}/com opened;{0}/com closed;", dir), heard);
         }
 
+        // Closes the message box that action shows and returns its text (Mono's MessageBoxForm keeps it in msgbox_text)
         static String MessageShownBy(Action action)
         {
             String text = null;
