@@ -65,15 +65,21 @@ namespace dvi전송
         /// </summary>
         private void ReadPort()
         {
+            byte[] readBuffer = new byte[_serialPort.ReadBufferSize + 1];
+            receive_cnt_num = 0;
             while (_keepReading)
             {
                 if (_serialPort.IsOpen)
                 {
-                    byte[] readBuffer = new byte[_serialPort.ReadBufferSize + 1];
                     try
                     {
-                        readBuffer[0] = (byte)_serialPort.ReadByte();
-                        readBuffer[1] = (byte)_serialPort.ReadByte();
+                        if (receive_cnt_num == 0)
+                        {
+                            readBuffer[0] = Convert.ToByte(_serialPort.ReadByte());
+                            receive_cnt_num = 1;
+                        }
+                        readBuffer[1] = Convert.ToByte(_serialPort.ReadByte());
+                        receive_cnt_num = 0;
 
                         String dataasascii = BitConverter.ToString(readBuffer).Replace("-", "");
                         dataasascii = dataasascii.Remove(4);
@@ -81,6 +87,9 @@ namespace dvi전송
                         DataReceived(dataasascii);
                     }
                     catch (TimeoutException) { }
+                    catch (OverflowException) { _keepReading = false; }//ReadByte gave -1: the port is gone
+                    catch (System.IO.IOException) { _keepReading = false; }
+                    catch (InvalidOperationException) { _keepReading = false; }
                 }
                 else
                 {

@@ -40,7 +40,7 @@ namespace dvi전송.Tests
         {
             port.Close();
             controller.Close();
-            socat.Kill();
+            if (!socat.HasExited) socat.Kill();
             socat.WaitForExit(5000);
             Directory.Delete(dir, true);
         }
@@ -182,11 +182,28 @@ namespace dvi전송.Tests
         {
             String received = null;
             ManualResetEvent arrived = new ManualResetEvent(false);
-            port.DataReceived = hex => { received = hex; arrived.Set(); };
+            port.DataReceived = hex => { received += hex; arrived.Set(); };
             port.Open();
             controller.Write(new byte[] { 0xAB, 0xCD }, 0, 2);
             Assert.True(arrived.WaitOne(5000));
             Assert.Equal("ABCD", received);
+
+            // the second byte comes after the read timeout
+            arrived.Reset();
+            controller.Write(new byte[] { 0x12 }, 0, 1);
+            Thread.Sleep(300);
+            controller.Write(new byte[] { 0x34 }, 0, 1);
+            Assert.True(arrived.WaitOne(5000));
+            Assert.Equal("ABCD1234", received);
+
+            // the controller goes away: nothing more is reported, and the port still closes
+            controller.Close();
+            socat.Kill();
+            socat.WaitForExit(5000);
+            Thread.Sleep(500);
+            Assert.Equal("ABCD1234", received);
+            port.Close();
+            Assert.False(port.IsOpen);
         }
 
         [Fact]
