@@ -122,7 +122,7 @@ namespace dvi전송
             }
             catch (System.IO.IOException)
             {
-                MessageBox.Show(string.Format("콘트롤러가 아닙니다"));
+                MessageBox.Show("콘트롤러가 아닙니다");
             }
             catch (UnauthorizedAccessException)
             {
