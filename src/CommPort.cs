@@ -259,7 +259,7 @@ namespace dvi전송
                 byte ypos_msb = Convert.ToByte(Ypos >> 8);
                 byte ypos_lsb = Convert.ToByte(Ypos & 0xff);
 
-                byte ypos_dir = Convert.ToByte((led_dir) & 0xff);
+                byte ypos_dir = Convert.ToByte(led_dir & 0xff);
 
                 byte[] toSend = { 0xA1, 0x2a, 0xab, 0xc8, 0x01, pos_msb, pos_lsb, pos2_msb, pos2_lsb, ypos_msb, ypos_lsb, ypos_dir };
 
