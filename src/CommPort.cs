@@ -81,10 +81,10 @@ namespace dvi전송
                         readBuffer[1] = Convert.ToByte(_serialPort.ReadByte());
                         receive_cnt_num = 0;
 
-                        String dataasascii = BitConverter.ToString(readBuffer).Replace("-", "");
-                        dataasascii = dataasascii.Remove(4);
+                        String dataAsHex = BitConverter.ToString(readBuffer).Replace("-", "");
+                        dataAsHex = dataAsHex.Remove(4);
 
-                        DataReceived(dataasascii);
+                        DataReceived(dataAsHex);
                     }
                     catch (TimeoutException) { }
                     catch (OverflowException) { _keepReading = false; }//ReadByte gave -1: the port is gone
